@@ -23,7 +23,6 @@ public class PluginTests
     int Lines(string text) => log.ToString().Split('\n').Count(line => line.Contains(text));
     static Light[] Orbs(MeshRenderer prop) => prop.gameObject.GetComponentsInChildren<Light>();
     static GameObject Root() => Object.FindObjectsOfType<Transform>().SingleOrDefault(t => t.name == "SV_DancingLights_EffectsOnly")?.gameObject;
-    static ParticleSystem Mist(Light orb) => orb.gameObject.GetComponentsInChildren<ParticleSystem>().Single(p => p.name == "Tapered trail mist");
 
     // With time held at 0, orb i stands at its base plus the dance's offset at t = 0, in the prop's space.
     static Vector3[] Bases(MeshRenderer prop, float scale, float diameter) => Orbs(prop).Select((orb, i) =>
@@ -122,7 +121,7 @@ public class PluginTests
         var near = new List<float>(); var far = new List<float>();
         foreach (Light orb in Orbs(prop))
         {
-            ParticleSystem mist = Mist(orb);
+            ParticleSystem mist = orb.gameObject.GetComponentsInChildren<ParticleSystem>().Single(p => p.name == "Tapered trail mist");
             int n = mist.GetParticles(buffer);
             for (int j = 0; j < n; ++j)
             {
