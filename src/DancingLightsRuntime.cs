@@ -117,12 +117,12 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
         // non-triangle submesh is rejected first.
         if (indices != 21312UL) return false;
 
-        Vector3 r3 = m.bounds.size;
-        float[] radii = { r3.x, r3.y, r3.z };
-        Array.Sort(radii);
+        Vector3 size = m.bounds.size;
+        float[] axes = { size.x, size.y, size.z };
+        Array.Sort(axes);
         // Axis ratios are compared after sorting, so this check ignores the mesh's orientation.
-        if (radii[2] <= 0 || Mathf.Abs(radii[0]/radii[2] - 0.58344f) > 0.035f ||
-            Mathf.Abs(radii[1]/radii[2] - 0.71413f) > 0.035f) return false;
+        if (axes[2] <= 0 || Mathf.Abs(axes[0]/axes[2] - 0.58344f) > 0.035f ||
+            Mathf.Abs(axes[1]/axes[2] - 0.71413f) > 0.035f) return false;
 
         if (m.isReadable)
         {
@@ -131,45 +131,45 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
             if (uv.Length == v.Length)
             {
                 Vector3[] centroids = new Vector3[6];
-                float[] vertexRadii = new float[6];
+                float[] orbDiameters = new float[6];
                 bool exact = true;
                 for (int orb = 0; orb < 6; ++orb)
                 {
                     // The orbs sit in an atlas of quarter-width U cells, orbs 0-3 in the upper V
                     // half and 4-5 in the lower. For example, orb 5 gets U 0.2578..0.4609 and V
                     // 0.0156..0.4844, widened by 0.0005 on each side.
-                    int row = orb % 4;
-                    float minU = row * .25f + .0078125f, maxU = row * .25f + .2109375f;
+                    int column = orb % 4;
+                    float minU = column * .25f + .0078125f, maxU = column * .25f + .2109375f;
                     float minV = orb < 4 ? .5f + .015625f : .015625f;
                     float maxV = orb < 4 ? 1f - .015625f : .5f - .015625f;
                     Bounds b = new Bounds(); int count = 0;
                     for (int i = 0; i < uv.Length; ++i)
                         if (uv[i].x >= minU-.0005f && uv[i].x <= maxU+.0005f && uv[i].y >= minV-.0005f && uv[i].y <= maxV+.0005f)
                         { if (count == 0) b = new Bounds(v[i], Vector3.zero); else b.Encapsulate(v[i]); ++count; }
-                    float rad = (b.size.x + b.size.y + b.size.z) / 3f;
+                    float orbDiameter = (b.size.x + b.size.y + b.size.z) / 3f;
                     // Each orb's UV cell must hold 100 to 4000 vertices whose mean box size lies
                     // between 5.5% and 8.5% of the largest bound axis, with every axis within 12%
                     // of that mean; any failure rejects the whole readable mesh.
-                    if (count < 100 || count > 4000 || rad < radii[2] * .055f || rad > radii[2] * .085f ||
-                        Mathf.Abs(b.size.x - rad) > rad * .12f || Mathf.Abs(b.size.y - rad) > rad * .12f || Mathf.Abs(b.size.z - rad) > rad * .12f)
+                    if (count < 100 || count > 4000 || orbDiameter < axes[2] * .055f || orbDiameter > axes[2] * .085f ||
+                        Mathf.Abs(b.size.x - orbDiameter) > orbDiameter * .12f || Mathf.Abs(b.size.y - orbDiameter) > orbDiameter * .12f || Mathf.Abs(b.size.z - orbDiameter) > orbDiameter * .12f)
                     { exact = false; break; }
-                    centroids[orb] = b.center; vertexRadii[orb] = rad;
+                    centroids[orb] = b.center; orbDiameters[orb] = orbDiameter;
                 }
                 if (exact)
                 {
                     // Any two centroids closer than 20% of the largest axis count as a mismatch,
                     // so one vertex cluster cannot stand for two orbs.
                     for (int i = 0; exact && i < 6; ++i) for (int j = i+1; j < 6; ++j)
-                        if (Vector3.Distance(centroids[i], centroids[j]) < radii[2]*.2f) exact = false;
+                        if (Vector3.Distance(centroids[i], centroids[j]) < axes[2]*.2f) exact = false;
                     if (exact && indices == 21312UL)
-                    { positions = centroids; for (int i = 0; i < 6; ++i) diameter += vertexRadii[i]/6f; return true; }
+                    { positions = centroids; for (int i = 0; i < 6; ++i) diameter += orbDiameters[i]/6f; return true; }
                 }
             }
         }
 
         // Non-readable meshes fall back to authored orb centres as fractions of the bounds.
-        if (!m.isReadable && indices == 21312UL && r3.x > 0 && Mathf.Abs(r3.y/r3.x-.58344f) <= .035f && Mathf.Abs(r3.z/r3.x-.71413f) <= .035f)
-        { positions = new Vector3[6]; for (int i = 0; i < 6; ++i) positions[i] = m.bounds.min + Vector3.Scale(r3, centers[i]); diameter = r3.x * .07021f; return true; }
+        if (!m.isReadable && indices == 21312UL && size.x > 0 && Mathf.Abs(size.y/size.x-.58344f) <= .035f && Mathf.Abs(size.z/size.x-.71413f) <= .035f)
+        { positions = new Vector3[6]; for (int i = 0; i < 6; ++i) positions[i] = m.bounds.min + Vector3.Scale(size, centers[i]); diameter = size.x * .07021f; return true; }
         return false;
     }
 
