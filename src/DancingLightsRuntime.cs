@@ -29,7 +29,7 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
 
     const int MistTextureSize = 128;
     const float MistNoiseScale = 4f;
-    const float OrbLift = 6.772f;
+    const float OrbDrop = 6.772f;
 
     readonly Dictionary<int, Effect> attached = new Dictionary<int, Effect>();
     readonly HashSet<int> reported = new HashSet<int>();
@@ -202,18 +202,18 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
             if (e.root == null || e.original == null) continue;
             // Animation uses scaled time, so the orbs freeze with the game while scans continue.
             float t = Time.time;
-            int banks = e.orbs.Length;
-            for (int i = 0; i < banks; ++i)
+            int orbCount = e.orbs.Length;
+            for (int i = 0; i < orbCount; ++i)
             {
-                float phase = i * (Mathf.PI * 2f / banks), d = e.diameter;
+                float phase = i * (Mathf.PI * 2f / orbCount), d = e.diameter;
                 float bank = Mathf.Sin(t * (1.25f + i*.13f) + phase*2f);
                 // The drop acts only while bank is negative and grows with its square. At bank =
                 // -1 the orb falls 6.772 world diameters; at -0.5 it falls a quarter of that.
-                Vector3 topAttraction = Vector3.down * (e.worldDiameter[i] * OrbLift
+                Vector3 drop = Vector3.down * (e.worldDiameter[i] * OrbDrop
                     * Mathf.Pow(Mathf.Max(0f, -bank), 2f));
                 // The drop is built in world units and converted to root-local space, so a scaled
                 // parent does not stretch it.
-                Vector3 local = e.root.transform.InverseTransformVector(topAttraction);
+                Vector3 local = e.root.transform.InverseTransformVector(drop);
                 e.orbs[i].localPosition = e.bases[i] + d * new Vector3(
                     3f * Mathf.Sin(t*(.75f + i*.11f) + phase),
                     1.35f * bank,
