@@ -277,7 +277,6 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
         e.root.SetActive(false);
         try
         {
-            Bounds bounds = f.sharedMesh.bounds;
             e.diameter = diameter;
             Vector3[] eight = ExpandToEight(positions);
             for (int i = 0; i < 8; ++i)
@@ -304,13 +303,12 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
                 Vector3 worldScale = orb.transform.lossyScale;
                 // World diameter takes the largest absolute axis of the orb's world scale. It is
                 // floored at 0.005 so particle sizes never reach zero.
-                float worldDiameter = e.diameter * Mathf.Max(
+                float worldDiameter = Mathf.Max(.005f, e.diameter * Mathf.Max(
                     Mathf.Abs(worldScale.x), Mathf.Max(
-                    Mathf.Abs(worldScale.y), Mathf.Abs(worldScale.z)));
-                float minDiameter = Mathf.Max(.005f, worldDiameter);
-                AddParticles(orb.transform, colors[i], minDiameter, false);
-                e.worldDiameter[i] = minDiameter;
-                e.mist[i] = AddTrailMist(orb.transform, colors[i], minDiameter);
+                    Mathf.Abs(worldScale.y), Mathf.Abs(worldScale.z))));
+                AddParticles(orb.transform, colors[i], worldDiameter, false);
+                e.worldDiameter[i] = worldDiameter;
+                e.mist[i] = AddTrailMist(orb.transform, colors[i], worldDiameter);
 
                 Light light = orb.AddComponent<Light>();
                 light.type = LightType.Point; light.color = colors[i];
@@ -328,7 +326,7 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
             // throw leaves no half-attached state.
             r.enabled = false;
             attached.Add(f.GetInstanceID(), e);
-            Logger.LogInfo("V5.4 effects attached: mesh=" + f.sharedMesh.name + " vertices=" + f.sharedMesh.vertexCount + " bounds=" + bounds.size + " world=" + r.bounds.size + "; 8 animated cores, spark trails, tapered trail mist and 8 point lights. Visual verification required.");
+            Logger.LogInfo("V5.4 effects attached: mesh=" + f.sharedMesh.name + " vertices=" + f.sharedMesh.vertexCount + " bounds=" + f.sharedMesh.bounds.size + " world=" + r.bounds.size + "; 8 animated cores, spark trails, tapered trail mist and 8 point lights. Visual verification required.");
         }
         catch
         { r.enabled = e.originalEnabled; Destroy(e.root); throw; }
