@@ -453,14 +453,14 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
                 float d = e.worldDiameter[i];
                 Vector3 p = e.orbs[i].position;
                 int n = ps.GetParticles(e.mistBuffer);
-                float velScale = d*.34f;
+                float sizeScale = d*.34f;
                 for (int j = 0; j < n; ++j)
                 {
                     var part = e.mistBuffer[j];
                     // Each puff's alpha depends on its distance from the orb. A gap of 2.4
                     // diameters or more gives alpha 0.86, a gap of 1.2 diameters gives 0.215, and
                     // contact gives 0. The colour-over-lifetime gradient still multiplies this.
-                    float s = part.GetCurrentSize(ps) * velScale;
+                    float s = part.GetCurrentSize(ps) * sizeScale;
                     float gap = Vector3.Distance(part.position, p) - s - d*.5f;
                     float density = Mathf.SmoothStep(0f,1f,Mathf.Clamp01(gap/(d*2.4f)));
                     Color c = colors[i];
