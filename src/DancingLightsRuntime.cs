@@ -184,7 +184,7 @@ public sealed class DancingLightsRuntime : BaseUnityPlugin
         for (int i = 0; i < 6; ++i) radius = Mathf.Max(radius, Vector3.Distance(six[i], centre));
         // Six coincident centres give zero radius, so a fixed 0.1 keeps the extra orbs apart from
         // them.
-        if (radius <= 0f) radius = .100f;
+        if (radius <= 0f) radius = .1f;
         // Orbs 6 and 7 mirror each other through the centre. With radius 1 they sit at offsets
         // (-0.28, 0.12, 0.92) and (0.28, -0.12, -0.92).
         eight[6] = centre + new Vector3(-radius*.28f, radius*.12f, radius*.92f);
